@@ -47,7 +47,7 @@ namespace MiroRa
             }
 
             var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
-            var wizard = new SetupController(autoRun: false);
+            var wizard = new SetupController(preview: false);
             app.Run(wizard.Window);
             return 0;
         }
@@ -120,7 +120,7 @@ namespace MiroRa
             try
             {
                 var app = new Application();
-                var wizard = new SetupController(autoRun: true);
+                var wizard = new SetupController(preview: true);
                 Window win = wizard.Window;
                 win.WindowStartupLocation = WindowStartupLocation.Manual;
                 // The window is shown off-screen so it lays out and renders without appearing to

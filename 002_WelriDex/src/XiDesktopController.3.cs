@@ -185,7 +185,7 @@ namespace WelriDex
                     return;
                 }
                 // The license is re-read from disk rather than trusting the dialog's result, so
-                // RunInitialization gets the saved record. If it is still invalid, initialization
+                // RunOneClickInit gets the saved record. If it is still invalid, initialization
                 // stops without a message.
                 license = LicenseLocalHelper.InspectLocalLicense(_root);
                 if (!license.IsValid) return;
@@ -209,7 +209,7 @@ namespace WelriDex
             RefreshEnvironmentStatus();
             // Background thread, so an unfinished initialization does not keep the process alive
             // after the window closes.
-            new Thread(() => RunInitialization(license, initScript, initialPyExe, autoStartAfter)) { IsBackground = true }.Start();
+            new Thread(() => RunOneClickInit(license, initialPyExe, initScript, autoStartAfter)) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -586,7 +586,7 @@ namespace WelriDex
             {
                 string err = null;
                 StagedUpdatePackage staged = null;
-                try { staged = UpdateService.DownloadAndStage(_root, target, null); }
+                try { staged = UpdateService.DownloadVerifyAndStage(_root, target, null); }
                 catch (Exception exc) { err = exc.Message; }
                 finally { _isDownloadingUpdate = false; }
 
