@@ -346,7 +346,7 @@ namespace WelriDex
 
             if (onProgress != null) onProgress(88, "签名验证通过，正在安全解压更新包...");
             ExtractZipSafely(zipStage, stageDir);
-            string exeStaged = Path.Combine(stageDir, "BrilaTia.exe");
+            string exeStaged = Path.Combine(stageDir, "LorlaRen工作台.exe");
             string pakStaged = Path.Combine(stageDir, "runtime", "xi_core.pak");
             // Extraction can succeed on a package that lacks the main exe or the core pak. Without
             // this check, a broken install would be handed off.
@@ -788,7 +788,7 @@ namespace WelriDex
 
         private static void LaunchUpdatedClient(string appDir, bool autoStartService)
         {
-            string exe = Path.Combine(appDir, "BrilaTia.exe");
+            string exe = Path.Combine(appDir, "LorlaRen工作台.exe");
             if (!File.Exists(exe)) return;
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = exe;

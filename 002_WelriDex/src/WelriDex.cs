@@ -282,7 +282,7 @@ namespace WelriDex
             try
             {
                 // The variable is changed for this process only, before the update check runs.
-                Environment.SetEnvironmentVariable("XIAOYUCHAT_UPDATE_URL", manifestUrl);
+                Environment.SetEnvironmentVariable("LORLAREN_UPDATE_URL", manifestUrl);
                 var info = UpdateService.CheckForUpdate("1.5.0");
                 // A null result is reported as UPDATE_STAGE_NONE and still exits 0.
                 if (info == null)
