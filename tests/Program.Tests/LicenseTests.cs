@@ -24,7 +24,7 @@ namespace Program.Tests
         [Theory]
         [InlineData("XI2.e30.AAAA", "应以 XI1. 开头")]
         [InlineData("XI1.onlyonepart", "结构不完整")]
-        [InlineData("XI1.e30.5VZDAMNgrHKQhuLMgG6CioSHfx645dl02HPgZSJJAVVfuIIVkKM7rMYeOXAc-bRr0lv18FlbviRlUUFDjnoQCw", "数字签名校验失败")]
+        [InlineData("XI1.e30." + UpdateTests.ForeignSignature, "数字签名校验失败")]
         public void ActivateAndSaveRefusesABadTokenAndWritesNothing(string token, string reason)
         {
             using (var dir = new TempDir())
@@ -51,9 +51,7 @@ namespace Program.Tests
 
         private static byte[] Hex(string hex)
         {
-            var b = new byte[hex.Length / 2];
-            for (int i = 0; i < b.Length; i++) b[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            return b;
+            return (byte[])Run.Private(typeof(WelriDex.Program), "HexToBytes", hex);
         }
 
         [Theory]

@@ -11,7 +11,7 @@ namespace Program.Tests
     public class UpdateTests
     {
         // RFC 8032 test 1: a real Ed25519 signature, but not by the official key nor over the update payload.
-        private const string ForeignSignature = "5VZDAMNgrHKQhuLMgG6CioSHfx645dl02HPgZSJJAVVfuIIVkKM7rMYeOXAc-bRr0lv18FlbviRlUUFDjnoQCw";
+        internal const string ForeignSignature = "5VZDAMNgrHKQhuLMgG6CioSHfx645dl02HPgZSJJAVVfuIIVkKM7rMYeOXAc-bRr0lv18FlbviRlUUFDjnoQCw";
 
         private static byte[] PackageZip()
         {
