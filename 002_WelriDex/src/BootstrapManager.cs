@@ -115,10 +115,12 @@ namespace WelriDex
                                 if (pct >= lastPercent + 25 && logSafe != null)
                                 {
                                     lastPercent = pct;
-                                    logSafe(string.Format("  Python {0} 下载进度: {1}% ({2:0.1} MB)",
+                                    logSafe(string.Format("  Python {0} 下载进度: {1}% ({2:0.0} MB)",
                                         PythonVersion, pct, readed / (1024.0 * 1024.0)), "normal");
                                 }
                             }
+                            if (resp.ContentLength > 0 && readed < resp.ContentLength)
+                                throw new IOException("Python 安装包下载不完整");
                         }
 
                         if (File.Exists(tempFile)) File.Delete(tempFile);
@@ -412,14 +414,14 @@ namespace WelriDex
                 {
                     sw.Write(code);
                 }
-                string output = proc.StandardOutput.ReadToEnd();
-                string err = proc.StandardError.ReadToEnd();
+                var output = proc.StandardOutput.ReadToEndAsync();
+                var err = proc.StandardError.ReadToEndAsync();
                 if (!proc.WaitForExit(timeoutMs))
                 {
                     try { proc.Kill(); } catch { }
                     throw new TimeoutException("Python 子进程执行超时");
                 }
-                return (output + "\n" + err).Trim();
+                return (output.Result + "\n" + err.Result).Trim();
             }
         }
 

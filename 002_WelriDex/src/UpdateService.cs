@@ -541,8 +541,7 @@ namespace WelriDex
             // shuts down.
             worker.IsBackground = true;
             worker.Start();
-            app.Run();
-            return 0;
+            return app.Run();
         }
 
         // ====================== 安全备份与无缝替换 ======================

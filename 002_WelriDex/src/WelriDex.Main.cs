@@ -304,8 +304,8 @@ namespace WelriDex
                         // window is placed with Left = screenX − 450. A zero ActualWidth falls
                         // back to the centre (0.5).
                         double ratio = Window.ActualWidth > 0 ? mousePos.X / Window.ActualWidth : 0.5;
-                        Window.WindowState = WindowState.Normal;
                         Point screenPos = Window.PointToScreen(mousePos);
+                        Window.WindowState = WindowState.Normal;
                         Window.Left = screenPos.X - Window.Width * ratio;
                         // Puts the restored window 24 px above the cursor so the pointer lands
                         // inside the drag bar. It is clamped at 0 so the top edge never goes above

@@ -414,10 +414,10 @@ namespace WelriDex
 
         /// <summary>
         /// taskkill with /T /F also ends the child processes. Process.Kill, the fallback when
-        /// taskkill cannot be started, ends only this process. The Process is always disposed here,
-        /// so callers must not use it afterwards.
+        /// taskkill cannot be started, ends only this process. The Process is disposed here unless
+        /// dispose is false, as for _initProc and the service, which other threads still read.
         /// </summary>
-        private static void KillProcessTree(Process proc)
+        private static void KillProcessTree(Process proc, bool dispose = true)
         {
             try
             {
@@ -443,7 +443,7 @@ namespace WelriDex
             }
             finally
             {
-                try { proc.Dispose(); } catch { }
+                if (dispose) { try { proc.Dispose(); } catch { } }
             }
         }
 
@@ -497,7 +497,7 @@ namespace WelriDex
             }
             _allowExit = true;
             try { _showEvent.Set(); } catch { }
-            if (_initProc != null) KillProcessTree(_initProc);
+            if (_initProc != null) KillProcessTree(_initProc, false);
             StopXiService(false);
             DisposeResources();
             System.Windows.Application.Current.Shutdown();
@@ -844,7 +844,7 @@ namespace WelriDex
             if (p != null)
             {
                 AppendLog("正在安全中止初始化任务（已完成的模型分片将保留在本地，下次可断点续传）...", "warn");
-                KillProcessTree(p);
+                KillProcessTree(p, false);
             }
         }
 

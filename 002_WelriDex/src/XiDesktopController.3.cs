@@ -362,7 +362,7 @@ namespace WelriDex
             _workbenchHost.ShowBlank();
             if (proc != null)
             {
-                KillProcessTree(proc);
+                KillProcessTree(proc, false);
                 if (logAction) AppendLog("已停止 XiaoYuChat 服务并释放本地端口。", "warn");
             }
             RefreshEnvironmentStatus();

@@ -50,7 +50,7 @@ namespace WelriDex
                 if (_updateCheckTimer != null) { _updateCheckTimer.Stop(); }
                 // _initProc is set by the Python bootstrap callback in RunOneClickInit, so a
                 // running installer is killed as a tree with its children.
-                if (_initProc != null) { KillProcessTree(_initProc); }
+                if (_initProc != null) { KillProcessTree(_initProc, false); }
 
                 // The service is stopped and resources disposed before the updater starts, so the
                 // updater does not run alongside them.
@@ -64,9 +64,15 @@ namespace WelriDex
             }
             catch (Exception ex)
             {
-                // Undo the exit permission set above, since the app keeps running after a failed
-                // handoff.
+                // Undo the exit permission and the stops above, since the app keeps running after a
+                // failed handoff.
                 _allowExit = false;
+                _workbenchHost = new EmbeddedWorkbenchHost(_root, _wbHostContainer, AppendLogSafe);
+                SetupTrayIcon();
+                StartSingleInstanceListener();
+                if (_statusTimer != null) { _statusTimer.Start(); }
+                if (_updateCheckTimer != null) { _updateCheckTimer.Start(); }
+                if (hasService) { StartXiService(); }
                 AppendLog($"启动自动更新器失败：{ex.Message}", "error");
                 MessageBox.Show(Window, $"无法启动自动更新器：{ex.Message}", "更新失败", MessageBoxButton.OK, MessageBoxImage.Error);
             }

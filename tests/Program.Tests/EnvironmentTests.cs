@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using WelriDex;
 using Xunit;
@@ -53,6 +55,23 @@ namespace Program.Tests
                 var partial = PythonLocator.InspectPython(venv, null);
                 Assert.False(partial.HasCoreDeps);
                 Assert.True(partial.HasWxauto);
+            }
+        }
+
+        [Fact]
+        public void QuickPythonSnippetDrainsBothStreamsAndKeepsItsTimeout()
+        {
+            using (var root = new TempDir())
+            {
+                // More than a pipe buffer on stderr while stdout is still open.
+                var run = Task.Run(() => (string)Run.Private(typeof(BootstrapManager), "RunQuickPythonSnippet",
+                    "python3", root.Path, "import sys\nsys.stderr.write('x' * 200000)\nprint('WX_ACT=1')\n", null, 20000));
+                Assert.True(run.Wait(15000));
+                Assert.Contains("WX_ACT=1", run.Result);
+
+                var ex = Assert.Throws<TargetInvocationException>(() => Run.Private(typeof(BootstrapManager), "RunQuickPythonSnippet",
+                    "python3", root.Path, "import time\ntime.sleep(20)\n", null, 1000));
+                Assert.IsType<TimeoutException>(ex.InnerException);
             }
         }
 
