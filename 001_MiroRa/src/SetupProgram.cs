@@ -339,7 +339,7 @@ namespace MiroRa
                         // Only copies running from the target folder are stopped, and same-named
                         // processes elsewhere are left alone.
                         if (!string.IsNullOrEmpty(path) &&
-                            path.StartsWith(targetDir, StringComparison.OrdinalIgnoreCase))
+                            path.StartsWith(targetDir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             // Asks politely first, allows 1.8 seconds, and only then kills the
                             // process.
@@ -495,6 +495,11 @@ namespace MiroRa
             }
 
             PerformUninstallWork(dir, keepDataDefault);
+            if (silent && !keepDataDefault && Directory.Exists(dir))
+            {
+                WriteErr("UNINSTALL_ERR|安装目录未能完全删除：" + dir + "\n");
+                return 1;
+            }
             if (silent)
                 WriteOut("UNINSTALL_OK|keep_data=" + (keepDataDefault ? "1" : "0") + "\n");
             else

@@ -105,6 +105,11 @@ namespace MiroRa
 					Window.Close();
 				}
 			};
+			Window.Closing += delegate(object sender, System.ComponentModel.CancelEventArgs args) {
+				if (_installing) {
+					args.Cancel = true;
+				}
+			};
 			_txtDir.TextChanged += delegate(object sender, TextChangedEventArgs args) {
 				RefreshUpgradeNotice();
 			};
@@ -146,7 +151,7 @@ namespace MiroRa
 					// gives "D:\Apps\LorlaRen", while "D:\LorlaRen" stays as it is.
 					string path = folderBrowserDialog.SelectedPath.TrimEnd(new char[] { '\\' });
 					if (!path.EndsWith("LorlaRen", StringComparison.OrdinalIgnoreCase)) {
-						path = Path.Combine(path, "LorlaRen");
+						path = Path.Combine(folderBrowserDialog.SelectedPath, "LorlaRen");
 					}
 					_txtDir.Text = path;
 				}
