@@ -79,7 +79,7 @@ namespace MiroRa
                     // check to pass.
                     if (!hasExe || !hasRuntime)
                         throw new InvalidOperationException("Payload zip incomplete.");
-                    WriteOut(string.Format("SETUP_SELFTEST_OK|ver={0}|payload_bytes={1}\n", "1.5.0", payloadSize));
+                    WriteOut(string.Format("SETUP_SELFTEST_OK|ver={0}|payload_bytes={1}\n", SetupBuildInfo.Version, payloadSize));
                     return 0;
                 }
             }
@@ -105,7 +105,7 @@ namespace MiroRa
                 }
                 // The one shortcuts flag controls both the desktop and Start menu shortcuts.
                 ExecuteInstall(dir, createShortcuts, createShortcuts, registerUninstall, null);
-                WriteOut(string.Format("SETUP_SILENT_OK|ver={0}|dir={1}\n", "1.5.0", Path.GetFullPath(dir)));
+                WriteOut(string.Format("SETUP_SILENT_OK|ver={0}|dir={1}\n", SetupBuildInfo.Version, Path.GetFullPath(dir)));
                 return 0;
             }
             catch (Exception ex)
@@ -420,7 +420,7 @@ namespace MiroRa
             {
                 if (key == null) return;
                 key.SetValue("DisplayName", "小语Chat (LorlaRen)");
-                key.SetValue("DisplayVersion", "1.5.0");
+                key.SetValue("DisplayVersion", SetupBuildInfo.Version);
                 key.SetValue("Publisher", "小语Chat");
                 key.SetValue("DisplayIcon", mainExe + ",0");
                 key.SetValue("InstallLocation", installDir);

@@ -72,7 +72,7 @@ namespace MiroRa
 			_btnCancel = (Button)Window.FindName("BtnCancel");
 			// This replaces the badge text written in the XAML, so this line decides which version
 			// the header shows.
-			_txtVerBadge.Text = "v1.5.0 · Windows 64位 官方安装向导";
+			_txtVerBadge.Text = "v" + SetupBuildInfo.Version + " · Windows 64位 官方安装向导";
 			_txtDir.Text = SetupProgram.PickDefaultInstallDir();
 			RefreshUpgradeNotice();
 
@@ -229,7 +229,7 @@ namespace MiroRa
 				// current directory.
 				_installedDir = Path.GetFullPath(dir);
 				_barProgress.Value = 100.0;
-				_txtStep.Text = "✓ 小语Chat v1.5.0 安装完成！后续版本支持应用内一键自动更新。";
+				_txtStep.Text = "✓ 小语Chat v" + SetupBuildInfo.Version + " 安装完成！后续版本支持应用内一键自动更新。";
 				_txtStep.Foreground = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#047857"));
 				_btnPrimary.IsEnabled = true;
 				// The options panel stays disabled after success, so this label matches what the

@@ -96,7 +96,7 @@ namespace WelriDex
                         req.Method = "GET";
                         req.Timeout = 20000;        // 连接超时 20s
                         req.ReadWriteTimeout = 30000; // 读写超时 30s
-                        req.UserAgent = "LorlaRen-Desktop/1.5.0";
+                        req.UserAgent = "LorlaRen-Desktop/" + AppBuildInfo.Version;
 
                         using (var resp = (HttpWebResponse)req.GetResponse())
                         using (var inStream = resp.GetResponseStream())
@@ -252,7 +252,7 @@ namespace WelriDex
             req.ContentType = "application/json; charset=utf-8";
             req.Timeout = 15000;
             req.ReadWriteTimeout = 15000;
-            req.UserAgent = "LorlaRen-Desktop/1.5.0";
+            req.UserAgent = "LorlaRen-Desktop/" + AppBuildInfo.Version;
             req.ContentLength = bodyData.Length;
 
             using (var reqStream = req.GetRequestStream())

@@ -29,8 +29,6 @@ namespace WelriDex
     {
         private const string OfficialPublicKeyB64Url = "W9wMILN8IKCgzrUsdBO_5bOBc81qQn37pBQmkJBwtpQ";
 
-        private const string CurrentDesktopVersion = "1.5.0";
-
         // Protected user-data resources in the root directory
         private static readonly string[] ProtectedTopEntries = new[]
         {
@@ -287,7 +285,7 @@ namespace WelriDex
             req.Method = "GET";
             req.Timeout = 20000;
             req.ReadWriteTimeout = 30000;
-            req.UserAgent = "LorlaRen-Desktop/" + CurrentDesktopVersion;
+            req.UserAgent = "LorlaRen-Desktop/" + AppBuildInfo.Version;
 
             long downloaded = 0;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
@@ -441,7 +439,7 @@ namespace WelriDex
             payload["appDir"] = appDir;
             payload["stageDir"] = staged.StageDir;
             payload["zipPath"] = staged.ZipPath ?? "";
-            payload["fromVersion"] = CurrentDesktopVersion;
+            payload["fromVersion"] = AppBuildInfo.Version;
             payload["toVersion"] = staged.Info.Version;
             payload["depsChanged"] = staged.DepsChanged;
             payload["restartService"] = restartServiceAfter;

@@ -139,7 +139,7 @@ namespace WelriDex
                 bool seedPresent = !string.IsNullOrEmpty("W9wMILN8IKCgzrUsdBO_5bOBc81qQn37pBQmkJBwtpQ");
                 string line = "XI_EXE_SELFTEST_OK"
                     + "|ui=wpf-all-in-one"
-                    + "|ver=" + "1.5.0"
+                    + "|ver=" + AppBuildInfo.Version
                     + "|mc=" + mc
                     + "|py_count=" + candidates.Count
                     + "|wv2_dll=" + (string.IsNullOrEmpty(wv2Dir) ? "missing" : "ready")
@@ -283,11 +283,11 @@ namespace WelriDex
             {
                 // The variable is changed for this process only, before the update check runs.
                 Environment.SetEnvironmentVariable("LORLAREN_UPDATE_URL", manifestUrl);
-                var info = UpdateService.CheckForUpdate("1.5.0");
+                var info = UpdateService.CheckForUpdate(AppBuildInfo.Version);
                 // A null result is reported as UPDATE_STAGE_NONE and still exits 0.
                 if (info == null)
                 {
-                    WriteStdOut("UPDATE_STAGE_NONE|current=" + "1.5.0" + "\n");
+                    WriteStdOut("UPDATE_STAGE_NONE|current=" + AppBuildInfo.Version + "\n");
                     return 0;
                 }
                 var staged = UpdateService.DownloadVerifyAndStage(appDir, info, null);

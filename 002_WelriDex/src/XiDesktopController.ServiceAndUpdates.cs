@@ -382,10 +382,7 @@ namespace WelriDex
             _btnUpdateDetails = (Button)Window.FindName("BtnUpdateDetails");
             _btnUpdateAction = (Button)Window.FindName("BtnUpdateAction");
             _btnUpdateDismiss = (Button)Window.FindName("BtnUpdateDismiss");
-            // The version "1.5.0" is written out here and in CheckForUpdatesAsync and
-            // RefreshUpdateBanner. All copies must change together, or the update check compares
-            // against a different version than the one shown.
-            if (_txtBrandVersion != null) _txtBrandVersion.Text = "XiaoYuChat v1.5.0";
+            if (_txtBrandVersion != null) _txtBrandVersion.Text = "XiaoYuChat v" + AppBuildInfo.Version;
         }
 
         private void WireUpdateEvents()
@@ -476,14 +473,14 @@ namespace WelriDex
             // Only one check at a time, and none while a download is running.
             if (_isCheckingUpdate || _isDownloadingUpdate) return;
             _isCheckingUpdate = true;
-            if (userInitiated) AppendLog("正在连接官方服务器检查新版本（当前 v1.5.0）...", "info");
+            if (userInitiated) AppendLog("正在连接官方服务器检查新版本（当前 v" + AppBuildInfo.Version + "）...", "info");
             new Thread(() =>
             {
                 UpdateReleaseInfo found = null;
                 string err = null;
                 // A null result means no newer release. An exception leaves found null and sets
                 // err, which is handled first below.
-                try { found = UpdateService.CheckForUpdate("1.5.0"); }
+                try { found = UpdateService.CheckForUpdate(AppBuildInfo.Version); }
                 catch (Exception exc) { err = exc.Message; }
                 finally { _isCheckingUpdate = false; }
 
@@ -503,8 +500,8 @@ namespace WelriDex
                         if (_updateAlertDot != null) _updateAlertDot.Visibility = Visibility.Collapsed;
                         if (userInitiated)
                         {
-                            AppendLog("当前已是最新版本 v1.5.0 ✓", "ok");
-                            MessageBox.Show(Window, "当前客户端已是最新稳定版（v1.5.0），无需更新。", "检查更新", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                            AppendLog("当前已是最新版本 v" + AppBuildInfo.Version + " ✓", "ok");
+                            MessageBox.Show(Window, "当前客户端已是最新稳定版（v" + AppBuildInfo.Version + "），无需更新。", "检查更新", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         }
                         return;
                     }
@@ -516,7 +513,7 @@ namespace WelriDex
                         _stagedUpdate = null;
                     if (_updateAlertDot != null) _updateAlertDot.Visibility = Visibility.Visible;
                     RefreshUpdateBanner();
-                    AppendLog(string.Format("发现新版本 v{0}（当前 v{1}），点击顶部横幅即可一键下载并无损重启升级。", found.Version, "1.5.0"), "ok");
+                    AppendLog(string.Format("发现新版本 v{0}（当前 v{1}），点击顶部横幅即可一键下载并无损重启升级。", found.Version, AppBuildInfo.Version), "ok");
                     // Background checks stay quiet except for mandatory releases, which always
                     // open the dialog.
                     if (userInitiated || found.IsMandatory) ShowUpdateDialog();
@@ -556,7 +553,7 @@ namespace WelriDex
             if (_availableUpdate != null)
             {
                 _updateBanner.Visibility = Visibility.Visible;
-                _txtUpdateBannerTitle.Text = string.Format("发现新版本 v{0}（当前 v{1}）", _availableUpdate.Version, "1.5.0");
+                _txtUpdateBannerTitle.Text = string.Format("发现新版本 v{0}（当前 v{1}）", _availableUpdate.Version, AppBuildInfo.Version);
                 // Falls back to the first highlight, then to generic text. Highlights must be
                 // non-null here.
                 string summary = !string.IsNullOrEmpty(_availableUpdate.Summary) ? _availableUpdate.Summary : (_availableUpdate.Highlights.Count > 0 ? _availableUpdate.Highlights[0] : "包含功能升级与稳定性优化");

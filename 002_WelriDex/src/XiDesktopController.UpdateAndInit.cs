@@ -35,8 +35,8 @@ namespace WelriDex
             // picks the prompt text and is passed to the updater.
             bool hasService = IsServerRunning();
             string warn = hasService 
-                ? $"准备将小语Chat 从 v{"1.5.0"} 升级至 v{_stagedUpdate.Info.Version}。\n\n升级将短暂重启本地服务（约 3 秒），完成后自动重新启动并恢复服务。\n您的配置（.env）、知识库、本地模型（data 目录）与授权激活状态将 100% 保留。\n\n是否立即重启更新？"
-                : $"准备将小语Chat 从 v{"1.5.0"} 升级至 v{_stagedUpdate.Info.Version}。\n\n升级约需 2~3 秒，完成后自动打开新版工作台。\n您的配置、知识库与激活授权将 100% 保留。\n\n是否立即重启更新？";
+                ? $"准备将小语Chat 从 v{AppBuildInfo.Version} 升级至 v{_stagedUpdate.Info.Version}。\n\n升级将短暂重启本地服务（约 3 秒），完成后自动重新启动并恢复服务。\n您的配置（.env）、知识库、本地模型（data 目录）与授权激活状态将 100% 保留。\n\n是否立即重启更新？"
+                : $"准备将小语Chat 从 v{AppBuildInfo.Version} 升级至 v{_stagedUpdate.Info.Version}。\n\n升级约需 2~3 秒，完成后自动打开新版工作台。\n您的配置、知识库与激活授权将 100% 保留。\n\n是否立即重启更新？";
             MessageBoxResult res = MessageBox.Show(Window, warn, "重启并更新小语Chat", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (res != MessageBoxResult.Yes) { return; }
 
@@ -110,7 +110,7 @@ namespace WelriDex
             title.FontWeight = FontWeights.Bold;
             hdr.Children.Add(title);
             TextBlock sub = new TextBlock();
-            sub.Text = $"当前版本 v{"1.5.0"}  →  新版本 v{target.Version}  ·  发布日期 {target.ReleaseDate}  ·  {target.SizeDisplay}";
+            sub.Text = $"当前版本 v{AppBuildInfo.Version}  →  新版本 v{target.Version}  ·  发布日期 {target.ReleaseDate}  ·  {target.SizeDisplay}";
             sub.Foreground = BrushFromHex("#94A3B8");
             sub.FontSize = 12;
             sub.Margin = new Thickness(0, 5, 0, 0);

@@ -97,7 +97,7 @@ namespace WelriDex
                 _statusTimer.Start();
             }
 
-            AppendLog("小语Chat 一体化桌面客户端 v1.5.0 已就绪（模型配置/知识库/会话监控/在线无损更新全部内置）。", "ok");
+            AppendLog("小语Chat 一体化桌面客户端 v" + AppBuildInfo.Version + " 已就绪（模型配置/知识库/会话监控/在线无损更新全部内置）。", "ok");
             // The first-run hint is logged only when models and databases are not yet prepared.
             // Otherwise the ready message points straight to starting the service.
             if (!AreModelsAndDbInitialized())
