@@ -137,8 +137,7 @@ namespace MiroRa
 		{
 			// This runs again on every text change, so the notice follows what is typed as well as
 			// what is browsed.
-			bool visibility = SetupProgram.HasExistingUserData(_txtDir.Text.Trim());
-			_upgradeNotice.Visibility = visibility ? Visibility.Visible : Visibility.Collapsed;
+			_upgradeNotice.Visibility = SetupProgram.HasExistingUserData(_txtDir.Text.Trim()) ? Visibility.Visible : Visibility.Collapsed;
 		}
         private void OnBrowseDir()
 		{
@@ -211,7 +210,7 @@ namespace MiroRa
 			}
 			// The worker thread may not touch WPF controls, so all result handling is queued back
 			// onto the UI thread.
-			Window.Dispatcher.BeginInvoke((Delegate)new Action(() => {
+			Window.Dispatcher.BeginInvoke(new Action(() => {
 				_installing = false;
 				// On failure the options are enabled again, so the user can change the folder and
 				// retry with the same button.
@@ -236,7 +235,7 @@ namespace MiroRa
 				// next click will do.
 				_btnPrimary.Content = _chkLaunch.IsChecked == true ? "完成并启动小语Chat" : "完成";
 				_btnCancel.Visibility = Visibility.Collapsed;
-			}), new object[0]);
+			}));
 		}
 
         /// <summary>
@@ -245,10 +244,10 @@ namespace MiroRa
         /// </summary>
         private void ReportProgress(int pct, string msg)
 		{
-			Window.Dispatcher.BeginInvoke((Delegate)new Action(() => {
+			Window.Dispatcher.BeginInvoke(new Action(() => {
 				_barProgress.Value = pct;
 				_txtStep.Text = msg;
-			}), new object[0]);
+			}));
 		}
     }
 

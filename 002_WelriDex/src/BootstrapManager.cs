@@ -103,23 +103,23 @@ namespace WelriDex
                         using (var fs = File.Create(tempPart))
                         {
                             long totalLen = resp.ContentLength > 0 ? resp.ContentLength : 27043760L;
-                            long readed = 0L;
+                            long bytesRead = 0L;
                             int lastPercent = 0;
                             byte[] buffer = new byte[65536];
                             int len;
                             while ((len = inStream.Read(buffer, 0, buffer.Length)) > 0)
                             {
                                 fs.Write(buffer, 0, len);
-                                readed += len;
-                                int pct = (int)Math.Min(100L, (readed * 100L / totalLen));
+                                bytesRead += len;
+                                int pct = (int)Math.Min(100L, (bytesRead * 100L / totalLen));
                                 if (pct >= lastPercent + 25 && logSafe != null)
                                 {
                                     lastPercent = pct;
                                     logSafe(string.Format("  Python {0} 下载进度: {1}% ({2:0.0} MB)",
-                                        PythonVersion, pct, readed / (1024.0 * 1024.0)), "normal");
+                                        PythonVersion, pct, bytesRead / (1024.0 * 1024.0)), "normal");
                                 }
                             }
-                            if (resp.ContentLength > 0 && readed < resp.ContentLength)
+                            if (resp.ContentLength > 0 && bytesRead < resp.ContentLength)
                                 throw new IOException("Python 安装包下载不完整");
                         }
 
@@ -222,7 +222,7 @@ namespace WelriDex
 
             try
             {
-                string output = RunQuickPythonSnippet(pyExe, appDir, code, (Dictionary<string, string>)null, 20000);
+                string output = RunQuickPythonSnippet(pyExe, appDir, code, null, 20000);
                 return output.Contains("WX_ACT=1");
             }
             catch { }

@@ -125,18 +125,18 @@ namespace WelriDex
                 string rtVer = EmbeddedWorkbenchHost.DetectRuntimeVersion();
 
                 // Ed25519 官方向量 TEST 1（空消息）+ 篡改消息应验签失败
-                byte[] seed = HexToBytes("d75a980182b10ab7d54bfed3c964073a0ee172f3daa62325af021a68f707511a");
+                byte[] publicKey = HexToBytes("d75a980182b10ab7d54bfed3c964073a0ee172f3daa62325af021a68f707511a");
                 byte[] sig = HexToBytes("e5564300c360ac729086e2cc806e828a84877f1eb8e5d974d873e065224901555fb8821590a33bacc61e39701cf9b46bd25bf5f0595bbe24655141438e7a100b");
                 // The test passes only if the known signature verifies and the same signature is
                 // rejected for a one-byte altered message, so a verifier that accepts everything
                 // fails.
-                bool edOk = Ed25519Verifier.Verify(seed, new byte[0], sig)
-                            && !Ed25519Verifier.Verify(seed, new byte[] { 0x01 }, sig);
+                bool edOk = Ed25519Verifier.Verify(publicKey, new byte[0], sig)
+                            && !Ed25519Verifier.Verify(publicKey, new byte[] { 0x01 }, sig);
 
                 if (!edOk) throw new InvalidOperationException("Ed25519 RFC8032 self-test failed");
 
                 var mc = LicenseLocalHelper.GetLocalMachineCode();
-                bool seedPresent = !string.IsNullOrEmpty("W9wMILN8IKCgzrUsdBO_5bOBc81qQn37pBQmkJBwtpQ");
+                bool officialKeyPresent = !string.IsNullOrEmpty(AppBuildInfo.Ed25519PublicKeyB64);
                 string line = "XI_EXE_SELFTEST_OK"
                     + "|ui=wpf-all-in-one"
                     + "|ver=" + AppBuildInfo.Version
@@ -145,7 +145,7 @@ namespace WelriDex
                     + "|wv2_dll=" + (string.IsNullOrEmpty(wv2Dir) ? "missing" : "ready")
                     + "|wv2_runtime=" + (string.IsNullOrEmpty(rtVer) ? "fallback" : rtVer)
                     + "|ed25519=ok"
-                    + "|pub=" + (seedPresent ? "ready" : "missing")
+                    + "|pub=" + (officialKeyPresent ? "ready" : "missing")
                     + "\n";
                 // Raw UTF-8 bytes are written to the standard stream, so the output does not
                 // depend on the console code page. Callers parse a single pipe-separated line by
@@ -251,17 +251,17 @@ namespace WelriDex
             try
             {
                 string mc = LicenseLocalHelper.GetLocalMachineCode();
-                LocalLicenseStatus ll = LicenseLocalHelper.VerifyToken(rawToken, mc);
+                LocalLicenseStatus license = LicenseLocalHelper.VerifyToken(rawToken, mc);
                 // An invalid local token is reported before any claim is attempted.
-                if (!ll.IsValid)
+                if (!license.IsValid)
                 {
-                    var err = "CLAIM_ERR|INVALID_LOCAL|" + ll.ErrorReason + "\n";
+                    var err = "CLAIM_ERR|INVALID_LOCAL|" + license.ErrorReason + "\n";
                     var ebytes = Encoding.UTF8.GetBytes(err);
                     using (var es = Console.OpenStandardError()) es.Write(ebytes, 0, ebytes.Length);
                     return 1;
                 }
                 bool already;
-                string code = BootstrapManager.ClaimWxautox4Code(ll, out already);
+                string code = BootstrapManager.ClaimWxautox4Code(license, out already);
                 // Only the length of the claimed code is printed, never the code itself.
                 string line = "CLAIM_OK|mc=" + mc + "|already=" + (already ? "1" : "0") + "|code_len=" + code.Length + "\n";
                 var ok = Encoding.UTF8.GetBytes(line);

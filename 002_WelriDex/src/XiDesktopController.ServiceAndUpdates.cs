@@ -303,7 +303,7 @@ namespace WelriDex
                         RefreshEnvironmentStatus();
                         if (_activeTab == "workbench") SyncWorkbenchViewState();
                         AppendLog("XiaoYuChat 本地服务进程已停止。", "warn");
-                    }), new object[0]);
+                    }));
                 };
                 // Reset before Start so a true left from an earlier run does not mark the new
                 // process as ready.
@@ -344,7 +344,7 @@ namespace WelriDex
                             RefreshEnvironmentStatus();
                             AppendLog(string.Format("服务端口 127.0.0.1:{0} 已就绪，已为您在客户端内加载运营工作台 ✓", port), "ok");
                             OpenEmbeddedWorkbench();
-                        }), new object[0]);
+                        }));
                         return;
                     }
                     Thread.Sleep(350);
@@ -517,7 +517,7 @@ namespace WelriDex
                     // Background checks stay quiet except for mandatory releases, which always
                     // open the dialog.
                     if (userInitiated || found.IsMandatory) ShowUpdateDialog();
-                }), new object[0]);
+                }));
             }) { IsBackground = true }.Start();
         }
 
@@ -608,7 +608,7 @@ namespace WelriDex
                         var ask = MessageBox.Show(Window, string.Format("小语Chat v{0} 已下载完成并通过官方签名校验。\n\n是否立即重启客户端以完成安全升级？重启期间服务将短暂停止，您的配置与知识库不受影响。", staged.Info.Version), "下载完成", MessageBoxButton.YesNo, MessageBoxImage.Asterisk);
                         if (ask == MessageBoxResult.Yes) ConfirmAndApplyUpdate();
                     }
-                }), new object[0]);
+                }));
             }) { IsBackground = true }.Start();
         }
     }

@@ -177,28 +177,28 @@ namespace WelriDex
             // Mandatory updates get no "remind later" button, only the primary action.
             if (!target.IsMandatory)
             {
-                Button lb = new Button();
-                lb.Content = "稍后提醒";
-                lb.Padding = new Thickness(16, 8, 16, 8);
-                lb.Margin = new Thickness(0, 0, 10, 0);
-                lb.Background = BrushFromHex("#F1F5F9");
-                lb.Foreground = BrushFromHex("#334155");
-                lb.BorderThickness = new Thickness(0);
-                lb.Click += delegate { dlg.Close(); };
-                actionRow.Children.Add(lb);
+                Button laterButton = new Button();
+                laterButton.Content = "稍后提醒";
+                laterButton.Padding = new Thickness(16, 8, 16, 8);
+                laterButton.Margin = new Thickness(0, 0, 10, 0);
+                laterButton.Background = BrushFromHex("#F1F5F9");
+                laterButton.Foreground = BrushFromHex("#334155");
+                laterButton.BorderThickness = new Thickness(0);
+                laterButton.Click += delegate { dlg.Close(); };
+                actionRow.Children.Add(laterButton);
             }
 
-            Button pb = new Button();
+            Button actionButton = new Button();
             // Three states: staged means apply, a running download means disabled, otherwise start
             // a download.
-            pb.Content = _stagedUpdate != null ? "重启并立即更新" : (_isDownloadingUpdate ? "正在后台下载..." : "立即下载并更新");
-            pb.IsEnabled = !_isDownloadingUpdate;
-            pb.Padding = new Thickness(20, 8, 20, 8);
-            pb.Background = BrushFromHex("#059669");
-            pb.Foreground = Brushes.White;
-            pb.FontWeight = FontWeights.SemiBold;
-            pb.BorderThickness = new Thickness(0);
-            pb.Click += delegate(object s, RoutedEventArgs e)
+            actionButton.Content = _stagedUpdate != null ? "重启并立即更新" : (_isDownloadingUpdate ? "正在后台下载..." : "立即下载并更新");
+            actionButton.IsEnabled = !_isDownloadingUpdate;
+            actionButton.Padding = new Thickness(20, 8, 20, 8);
+            actionButton.Background = BrushFromHex("#059669");
+            actionButton.Foreground = Brushes.White;
+            actionButton.FontWeight = FontWeights.SemiBold;
+            actionButton.BorderThickness = new Thickness(0);
+            actionButton.Click += delegate(object s, RoutedEventArgs e)
             {
                 // The dialog is closed before acting, so the confirmation box or download does not
                 // run under this modal window.
@@ -206,7 +206,7 @@ namespace WelriDex
                 if (_stagedUpdate != null) { ConfirmAndApplyUpdate(); }
                 else { StartDownloadUpdateAsync(true); }
             };
-            actionRow.Children.Add(pb);
+            actionRow.Children.Add(actionButton);
 
             body.Children.Add(actionRow);
             root.Children.Add(body);

@@ -424,9 +424,9 @@ namespace WelriDex
             _btnRescanPy.Click += delegate { LoadPythonList(null); _wxautoCheckedPyExe = ""; _wxautoActivatedCache = null; RefreshEnvironmentStatus(); };
             _btnCopyMachineCode.Click += delegate
             {
-                string mid = LicenseLocalHelper.GetLocalMachineCode();
-                System.Windows.Clipboard.SetText(mid);
-                AppendLog("已复制本机机器码到剪贴板: " + mid + " ✓", "ok");
+                string machineCode = LicenseLocalHelper.GetLocalMachineCode();
+                System.Windows.Clipboard.SetText(machineCode);
+                AppendLog("已复制本机机器码到剪贴板: " + machineCode + " ✓", "ok");
             };
             _btnActivateLicense.Click += delegate
             {
@@ -520,11 +520,11 @@ namespace WelriDex
             // The sidebar collapses to icons on the workbench tab, and on any tab once the window
             // is narrower than 880. So at 860 wide the content gets 860 − 68 = 792, which is more
             // room than a 900-wide window with the full sidebar (900 − 224 = 676).
-            bool isWorkbench = (_activeTab == "workbench") || winW < 880;
+            bool compactSidebar = (_activeTab == "workbench") || winW < 880;
 
             // 1) Adapt Left Sidebar width and items visibility
-            _colSidebar.Width = new GridLength(isWorkbench ? 68 : 224);
-            Visibility txtVisible = isWorkbench ? Visibility.Collapsed : Visibility.Visible;
+            _colSidebar.Width = new GridLength(compactSidebar ? 68 : 224);
+            Visibility txtVisible = compactSidebar ? Visibility.Collapsed : Visibility.Visible;
             _brandTextPanel.Visibility = txtVisible;
             _navSectionTitle.Visibility = txtVisible;
             _navTextDashboard.Visibility = txtVisible;
@@ -540,11 +540,11 @@ namespace WelriDex
             _txtSideExit.Visibility = txtVisible;
 
             // Center brand icon beautifully in collapsed mode
-            _brandHeader.Margin = isWorkbench ? new Thickness(14, 18, 0, 14) : new Thickness(20, 22, 18, 18);
-            _sideStatusCard.Padding = isWorkbench ? new Thickness(0, 10, 0, 10) : new Thickness(12, 10, 12, 10);
+            _brandHeader.Margin = compactSidebar ? new Thickness(14, 18, 0, 14) : new Thickness(20, 22, 18, 18);
+            _sideStatusCard.Padding = compactSidebar ? new Thickness(0, 10, 0, 10) : new Thickness(12, 10, 12, 10);
 
             // 2) Adapt spacing
-            double contentWidth = Math.Max(360, winW - (isWorkbench ? 68 : 224));
+            double contentWidth = Math.Max(360, winW - (compactSidebar ? 68 : 224));
             if (_activeTab == "workbench")
             {
                 _workspaceContainer.Margin = new Thickness(0);
